@@ -59,11 +59,13 @@ public class UploadAndRecordingTests(UploadServer server) : IClassFixture<Upload
         var app = Start(new AppSettings { ApiKey = UploadServer.Key });
         var tray = TestKit.Tray(app);
         var item = TestKit.Get<ToolStripMenuItem>(app, "_recMenuItem");
+        string[] Recordings() => Directory.GetFiles(Path.GetTempPath(), "inspelning-*.mp4");
+        var earlier = Recordings();
         TestKit.Click(app, "⏺ Spela in skärm");
         Assert.Same(TestKit.Get<Icon>(app, "_iconRec"), tray.Icon);
         Assert.Equal("⏹ Stoppa inspelning", item.Text);
         string[] files = [];
-        Assert.True(TestKit.Pump(() => (files = Directory.GetFiles(Path.GetTempPath(), "inspelning-*.mp4")).Length == 1));
+        Assert.True(TestKit.Pump(() => (files = Recordings().Except(earlier).ToArray()).Length == 1));
         var file = files[0];
         TestKit.Pump(() => false, 1500);
 
