@@ -8,7 +8,7 @@ namespace IPSnap;
 /// </summary>
 internal sealed class AppSettings
 {
-    private static readonly string FilePath = Path.Combine(
+    internal static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IPSnap", "settings.json");
 
     public string ApiKey { get; set; } = "";

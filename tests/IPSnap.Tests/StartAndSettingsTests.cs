@@ -33,7 +33,7 @@ public class StartAndSettingsTests
         TestKit.WhenShown<SettingsForm>(form => { shown = form; TestKit.Click(form, "Avbryt"); });
         var app = new TrayContext();
         Assert.NotNull(shown);
-        Assert.False(File.Exists(TestKit.SettingsFile));
+        Assert.False(File.Exists(AppSettings.FilePath));
         TestKit.Click(app, "Avsluta");
 
         TestKit.Settings(new AppSettings { UseWithoutKey = true });

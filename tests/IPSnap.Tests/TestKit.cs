@@ -32,13 +32,10 @@ internal static class TestKit
         thread.Start();
     }
 
-    public static string SettingsFile =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IPSnap", "settings.json");
-
     /// <summary>Writes the settings file that the program reads at start (null: no file).</summary>
     public static void Settings(AppSettings? settings)
     {
-        if (File.Exists(SettingsFile)) File.Delete(SettingsFile);
+        if (File.Exists(AppSettings.FilePath)) File.Delete(AppSettings.FilePath);
         settings?.Save();
     }
 
