@@ -40,6 +40,8 @@ internal sealed class ScreenRecorder
             MouseOptions = new MouseOptions { IsMousePointerEnabled = true }
         };
 
+        // The previous recording's recorder is released before a new one is created.
+        _rec?.Dispose();
         _rec = Recorder.CreateRecorder(options);
         _rec.OnRecordingComplete += (_, e) =>
         {

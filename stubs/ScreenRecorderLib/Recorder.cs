@@ -5,7 +5,7 @@ using System.Diagnostics;
 
 namespace ScreenRecorderLib;
 
-public sealed class Recorder
+public sealed class Recorder : IDisposable
 {
     private readonly RecorderOptions _options;
     private Process? _ffmpeg;
@@ -57,6 +57,9 @@ public sealed class Recorder
         _ffmpeg?.StandardInput.Write("q");
         _ffmpeg?.StandardInput.Flush();
     }
+
+    /// <summary>Släpper ffmpeg-processens resurser.</summary>
+    public void Dispose() => _ffmpeg?.Dispose();
 }
 
 public sealed class RecordingCompleteEventArgs(string filePath) : EventArgs
