@@ -152,9 +152,14 @@ internal sealed class TrayContext : ApplicationContext
 
             if (choice == PreviewChoice.Copy)
             {
-                // Clipboard access can throw when another process holds it; the copy is then
-                // silently skipped.
-                try { Clipboard.SetImage(toUpload); } catch { }
+                // Clipboard access can throw when another process holds it; the user is then told
+                // the copy failed.
+                try { Clipboard.SetImage(toUpload); }
+                catch (Exception ex)
+                {
+                    _tray.ShowBalloonTip(5000, "Kunde inte kopiera bilden", ex.Message, ToolTipIcon.Error);
+                    return;
+                }
                 if (_settings.PlaySound) SystemSounds.Asterisk.Play();
                 _tray.ShowBalloonTip(2000, "IPSnap", "Bild kopierad till urklipp ✓", ToolTipIcon.Info);
                 return;
@@ -245,9 +250,11 @@ internal sealed class TrayContext : ApplicationContext
         // A success without a URL is reported as a failure.
         if (res.Success && res.Url != null)
         {
-            try { Clipboard.SetText(res.Url); } catch { }
+            // If the clipboard is held by another process, the link is still shown in the balloon.
+            var copied = true;
+            try { Clipboard.SetText(res.Url); } catch { copied = false; }
             if (_settings.PlaySound) SystemSounds.Asterisk.Play();
-            _tray.ShowBalloonTip(4000, okTitle, res.Url, ToolTipIcon.Info);
+            _tray.ShowBalloonTip(4000, copied ? okTitle : "Uppladdad – länken kunde inte kopieras", res.Url, ToolTipIcon.Info);
         }
         else
         {
@@ -257,11 +264,19 @@ internal sealed class TrayContext : ApplicationContext
 
     /// <summary>
     /// Timer ticks and the manual menu item can overlap; the result handling is posted to the UI
-    /// thread. A null result means no newer version, which is only announced for manual checks.
+    /// thread. A null result means no newer version, which is only announced for manual checks, as
+    /// is a feed that can't be fetched.
     /// </summary>
     private async Task CheckForUpdatesAsync(bool manual = false)
     {
-        var info = await Updater.CheckAsync();
+        Updater.UpdateInfo? info;
+        try { info = await Updater.CheckAsync(); }
+        catch (Exception ex)
+        {
+            if (manual)
+                _marshal.BeginInvoke(() => _tray.ShowBalloonTip(5000, "Kunde inte söka efter uppdateringar", ex.Message, ToolTipIcon.Error));
+            return;
+        }
         _marshal.BeginInvoke(() =>
         {
             if (info == null)

@@ -15,13 +15,16 @@ internal static class Updater
     public static Version CurrentVersion() =>
         Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0, 0);
 
-    /// <summary>Returns update info if a newer version is available, otherwise null.</summary>
+    /// <summary>
+    /// Returns update info if a newer version is available, otherwise null. Throws when the feed
+    /// can't be fetched (offline or a server error).
+    /// </summary>
     public static async Task<UpdateInfo?> CheckAsync()
     {
         try
         {
             using var resp = await Http.GetAsync(FeedUrl);
-            if (!resp.IsSuccessStatusCode) return null;
+            resp.EnsureSuccessStatusCode();
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             var root = doc.RootElement;
             var versionStr = root.TryGetProperty("version", out var v) ? v.GetString() : null;
@@ -33,7 +36,7 @@ internal static class Updater
             if (!url.StartsWith("https://snaphost.example/", StringComparison.OrdinalIgnoreCase)) return null;
             return latest > CurrentVersion() ? new UpdateInfo(latest, url!, notes) : null;
         }
-        catch { return null; }
+        catch (Exception ex) when (ex is not HttpRequestException and not TaskCanceledException) { return null; }
     }
 
     /// <summary>Downloads the new MSI and runs it, relaunching the app afterwards.</summary>

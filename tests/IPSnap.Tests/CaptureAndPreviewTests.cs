@@ -113,12 +113,13 @@ public class CaptureAndPreviewTests
     });
 
     [Fact]
-    public void MenuUpdateCheckWithUnreachableFeedSaysLatest() => TestKit.Ui(() =>
+    public void MenuUpdateCheckWithUnreachableFeedSaysTheCheckFailed() => TestKit.Ui(() =>
     {
         TestKit.Settings(new AppSettings { ApiKey = "nyckel" });
         var app = new TrayContext();
         TestKit.Click(app, "🔄 Sök efter uppdateringar");
-        Assert.Equal("Du har den senaste versionen ✓", TestKit.Balloon("IPSnap"));
+        // The feed's host is out of reach here: that is a failure, not "Du har den senaste versionen".
+        Assert.NotNull(TestKit.Balloon("Kunde inte söka efter uppdateringar"));
         TestKit.Click(app, "Avsluta");
     });
 }
