@@ -46,10 +46,9 @@ internal sealed class RegionOverlay : Form
         if (_selection.Width > 1 && _selection.Height > 1)
         {
             // Rensa området i valet så man ser ursprungsbilden.
-            var src = new Rectangle(_selection.X, _selection.Y, _selection.Width, _selection.Height);
             // Source and destination are the same rectangle. This relies on the frozen bitmap
             // being pixel-for-pixel in overlay client coordinates.
-            g.DrawImage(_frozen, _selection, src, GraphicsUnit.Pixel);
+            g.DrawImage(_frozen, _selection, _selection, GraphicsUnit.Pixel);
 
             using var border = new Pen(Color.FromArgb(190, 24, 35), 2f) { DashStyle = DashStyle.Solid };
             g.DrawRectangle(border, _selection);
